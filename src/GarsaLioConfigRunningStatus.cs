@@ -1,0 +1,9 @@
+namespace GarsaLio.GalvoNix
+{
+public enum GarsaLioConfigRunningStatus
+{
+	AAStatusNotRunning = 0,
+	AAStatusRunning = 1,
+	AAStatusRunningScheduled = 2
+}
+}

@@ -1,0 +1,4 @@
+namespace GarsaLio.GalvoNix
+{
+	public delegate void ProgressReportedEventHandler(object sender, SyncProgressInfoEventArgs e);
+}

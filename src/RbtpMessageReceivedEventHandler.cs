@@ -1,0 +1,4 @@
+namespace GarsaLio.GalvoNix
+{
+public delegate void RbtpMessageReceivedEventHandler(object sender, RbtpMessageReceivedEventArgs e);
+}

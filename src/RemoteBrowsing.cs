@@ -1,0 +1,458 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.ComponentModel;
+
+namespace GarsaLio.GalvoNix
+{
+/// <summary>
+/// This class is used to navigate folders on the remote site
+/// </summary>
+public class RemoteBrowsing: WrapperBase
+{
+	/*############################################################################*/
+	#region public events definition
+
+	private EnumFoldersFinishedEventHandler enumFoldersFinished;
+
+	public event EnumFoldersFinishedEventHandler EnumFoldersFinished
+	{
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+		add
+		{
+			enumFoldersFinished += value;
+		}
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+		remove
+		{
+			enumFoldersFinished -= value;
+		}
+	}
+	#endregion
+	
+	/*############################################################################*/
+	#region Private members
+	
+	private IntPtr site = IntPtr.Zero;
+	private IntPtr args = IntPtr.Zero;
+	
+	#endregion
+	
+	/*############################################################################*/
+	#region properties
+
+	private SyncConfig currentConfig = null;
+	public SyncConfig CurrentConfig
+	{
+		get { return currentConfig; }
+		set { currentConfig = value; }
+	}
+
+	private GlobalSettings globalSettings = GlobalSettings.LoadSettings();
+
+	private System.Text.EncodingInfo encodingInfo = null;
+	public System.Text.EncodingInfo EncodingInfo
+	{
+		get { return encodingInfo; }
+		set
+		{
+			encodingInfo = value;
+			OnEncodingInfoChanged(new EventArgs());
+		}
+	}
+	#endregion Properties
+
+	/*############################################################################*/
+	#region Event related stuff
+
+	private EventHandler encodingInfoChanged;
+
+	public event EventHandler EncodingInfoChanged
+	{
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+		add
+		{
+			encodingInfoChanged += value;
+		}
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+		remove
+		{
+			encodingInfoChanged -= value;
+		}
+	}
+	
+	private void OnEncodingInfoChanged(EventArgs e)
+	{
+		if (encodingInfoChanged!=null)
+			encodingInfoChanged(this, e);
+	}
+
+	#endregion
+
+	/*############################################################################*/
+	#region Members
+
+	private string remoteHost;
+	private string userName;
+	private ushort remotePort;
+	private string password;
+	private Protocol protocol;
+	private Mutex waitMutex;
+	private BackgroundWorker enumFolderWorker;
+	private const int undef = -2;
+
+	#endregion
+	
+	/*############################################################################*/
+	#region Constructor
+	
+	public RemoteBrowsing()
+	{
+	}
+	
+	#endregion Constructor
+
+	/*############################################################################*/
+	#region Properties
+
+	/// <summary>
+	/// Gets or sets the FTPHost of the remote site
+	/// </summary>
+	public string RemoteHost
+	{
+		get 
+		{
+			return remoteHost;
+		}
+		set 
+		{
+			remoteHost = value;
+		}
+	}
+	/// <summary>
+	/// Gets or sets the user name which is used to logon
+	/// </summary>
+	public string UserName
+	{
+		get 
+		{
+			return userName;
+		}
+		set 
+		{
+			userName = value;
+		}
+	}
+	/// <summary>
+	/// Gets or sets the port which is used to connect
+	/// </summary>
+	public ushort RemotePort
+	{
+		get 
+		{
+			return remotePort;
+		}
+		set 
+		{
+			remotePort = value;
+		}
+	}
+	/// <summary>
+	/// Gets or sets the password which is used to connect
+	/// </summary>
+	public string Password
+	{
+		get 
+		{
+			return password;
+		}
+		set 
+		{
+			password = value;
+		}
+	}
+
+	public Protocol Protocol
+	{
+		get { return protocol; }
+		set { protocol = value; }
+	}
+
+	#endregion Properties
+
+	/// <summary>
+	/// Gets the home folder of the remote site.
+	/// This method must be called before using RemoteHomeFolder, CreateFolder or EnumFolders.
+	/// </summary>
+	/// <returns>Returns 0 if an error occured.</returns>
+	/*############################################################################*/
+	public int InitRemoteHome()
+	{
+		IntPtr home = IntPtr.Zero;
+		if (ArgVector == null)
+		{
+			getArgVector();
+		}
+		IntPtr error_buffer = WrapperBase.new_rbc_error_buffer(0);
+		if (error_buffer == IntPtr.Zero)
+			throw new Exception("No error buffer created");
+		int retval = WrapperBase.rbp_load_dir(ArgVector.WrappedStructurePointer, error_buffer, ref home, "/", ApiStructureBase.RbcLoadDirMode.None);
+		if (retval == 0)
+			this.errorBuffer = new ErrorBuffer(error_buffer);
+		else
+			WrapperBase.free_rbc_error_buffer(ref error_buffer);
+		return retval;
+	}
+
+	private void getArgVector()
+	{
+		bool useFwall = currentConfig != null;
+
+		Protocol protocol = this.Protocol;
+		if (protocol != Protocol.FTP)
+			protocol = Protocol.SFTP;
+
+		site = WrapperBase.new_rbp_site_data_w(this.RemoteHost,
+			(int)protocol, // int
+			this.RemotePort, // ushort
+			this.UserName, // string
+			this.Password, // string
+			this.currentConfig.RemoteHome, // string
+			string.Empty, // string
+			this.currentConfig.FtpListCommand, // string
+			this.currentConfig.FtpListType, //FtpListType
+			this.currentConfig.UsePassive, // bool
+			this.currentConfig.LsFlags, // int32
+			this.currentConfig.RemoteArchiver, // int32
+			string.Empty, // sftp_vendor_id
+			0, // sftp_version_id
+			string.Empty, // host_key
+			string.Empty, //ssh_hostkey_alg1
+			string.Empty, // ssh_hostkey_alg2
+			string.Empty, // ssh_key_exchange_algs
+			this.currentConfig.HasLsT,
+			this.currentConfig.SftpAFlag,
+			this.currentConfig.PreservesModDate,
+			0,  // vms_fileversion
+			this.currentConfig.UseSsl,
+			(int)this.currentConfig.SftpStatus, //sftp_status
+			(int)this.currentConfig.SshStatus, // ssh_key_exchange_status
+			(int)this.globalSettings.FirewallType, 
+			this.globalSettings.ProxyServer, 
+			this.globalSettings.ProxyUser, 
+			this.globalSettings.ProxyPassword, 
+			this.globalSettings.ProxyPort);
+		siteData = new HighLevelSiteData(site);
+
+		args = WrapperBase.new_rbc_arg_vector_w(
+			OperationCode.ListDirectory, //operation_code,
+			2, // rbc_uint32 src,
+			useFwall?119:0, // rbc_uint32 flags,
+			0, // rbc_uint32 spool_threshold,
+			string.IsNullOrEmpty(this.CurrentConfig.SyncConfigName)?"remote browsing":this.CurrentConfig.SyncConfigName, //task_name, // op_id
+			this.encodingInfo==null?"None":this.encodingInfo.DisplayName, // char* remote_charset, // using none for first attempt to get the home
+			currentConfig.ConfigFolderPath, // source_base,
+			null, // target_base,
+			null, // exclusion_list,
+			null, // process_list
+			null, // ignorelist1
+			null, // ignorelist2
+			IntPtr.Zero, 
+			site, 
+			IntPtr.Zero, 
+			this.encodingInfo==null?0:this.encodingInfo.CodePage, // codepage, 
+			RbpSyncChecksumPolicy.CKSUM_Never, // checksum_policy
+			0, 
+			0, 
+			0, // db_age_limit
+			0,  
+			0, 
+			0, 
+			SyncMode.Automatic, // sync_mode
+			0, // job_token
+			0, // not_accessed_age
+			SyncFlags.None);
+		argVector = new ArgVector(args);
+	}
+
+	/// <summary>
+	/// Retrieves folder list
+	/// </summary>
+	/// <param name="parentFolder">the folder where the search starts, when empty "/" is assumed</param>
+	/*############################################################################*/
+	public void EnumFolders(string parentFolder)
+	{
+		if (waitMutex == null)
+		{
+			waitMutex = new Mutex();
+		}
+
+		while (enumFolderWorker != null)
+		{
+			System.Threading.Thread.Sleep(1000);
+		}
+
+		enumFolderWorker = new BackgroundWorker();
+		enumFolderWorker.WorkerReportsProgress = false;
+		enumFolderWorker.WorkerSupportsCancellation = true;
+		enumFolderWorker.DoWork += new DoWorkEventHandler(DoEnumFolders);
+		enumFolderWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(RunEnumFoldersCompleted);
+
+		enumFolderWorker.RunWorkerAsync(parentFolder);
+	}
+
+	public string RemoteHomeFolder
+	{
+		get
+		{
+			SiteData.SiteData.CommonSiteData.CleanUpStructure();
+			return SiteData.SiteData.CommonSiteData.HomeFolder;
+		}
+	}
+
+	public void AbortEnumFolder()
+	{
+		if (enumFolderWorker != null)
+		{
+			if (enumFolderWorker.IsBusy)
+			{
+				enumFolderWorker.CancelAsync();
+			}
+			// Close connection
+			WrapperBase.rbp_cancel_batch_op(this.ArgVector.WrappedStructurePointer);
+
+			System.Threading.Thread.Sleep(2000);
+		}
+	}
+
+	public bool CreateFolder(string fullPath)
+	{
+		IntPtr error_buffer;
+		int retval = 0;
+		error_buffer = WrapperBase.new_rbc_error_buffer(0);
+		if (error_buffer == IntPtr.Zero)
+			throw new Exception("No error buffer created");
+		retval = WrapperBase.rbp_newfile(ArgVector.WrappedStructurePointer, error_buffer, fullPath, ApiStructureBase.RbcFileType.Directory);
+		if (retval == 0)
+		{
+			this.errorBuffer= new ErrorBuffer(error_buffer);
+			return false;
+		}
+		else
+		{
+			WrapperBase.free_rbc_error_buffer(ref error_buffer);
+		}
+
+		return true;
+	}
+
+	
+	private void OnEnumFoldersFinished(EnumFoldersFinishedEventArgs e)
+	{
+		if (enumFoldersFinished != null)
+		{
+			enumFoldersFinished(this, e);
+		}
+	}
+
+	private void DoEnumFolders(object sender, DoWorkEventArgs e)
+	{
+		BackgroundWorker bw = (BackgroundWorker) sender;
+		while (!bw.CancellationPending && e.Result == null)
+		{
+			if (waitMutex.WaitOne(10, false))
+			{
+				string path = (string) e.Argument;
+				bool success = false;
+				if (string.IsNullOrEmpty(path))
+					path = "/";
+				List<object> folders = new List<object>();
+				IntPtr cur_buf = IntPtr.Zero;
+				ApiStructureBase.RbcFileInfo[] files = null;
+
+				if (ArgVector == null)
+				{
+					getArgVector();
+				}
+				IntPtr error_buffer = WrapperBase.new_rbc_error_buffer(0);
+				if (error_buffer == IntPtr.Zero)
+					throw new Exception("No error buffer created");
+
+				int returnValue = WrapperBase.rbp_load_dir(args, error_buffer, ref cur_buf, path, ApiStructureBase.RbcLoadDirMode.None);
+				if (returnValue != 0)
+				{
+					success = true;
+					if (cur_buf != IntPtr.Zero)
+					{
+						ApiStructureBase.RbcParsedDirBuffer dirBuf = (ApiStructureBase.RbcParsedDirBuffer)Marshal.PtrToStructure(cur_buf, typeof(ApiStructureBase.RbcParsedDirBuffer));
+						if ((dirBuf.rbc_number_of_lines > 0) && (dirBuf.rbc_number_of_lines < 32768))
+						{
+							// allocate file array
+							files = new ApiStructureBase.RbcFileInfo[dirBuf.rbc_number_of_lines];
+
+							int ip = dirBuf.rbc_line_bufs.ToInt32();
+							int fileSize = Marshal.SizeOf(typeof(ApiStructureBase.RbcFileInfo));
+							// get all file names and atributes form the buffer
+							for (int line_ctr = 0; line_ctr < dirBuf.rbc_number_of_lines; line_ctr++)
+							{
+								IntPtr offPtr = new IntPtr(ip + (line_ctr * fileSize));
+								files[line_ctr] = (ApiStructureBase.RbcFileInfo)Marshal.PtrToStructure(offPtr, typeof(ApiStructureBase.RbcFileInfo));
+							}
+						}
+					}
+					if (cur_buf != IntPtr.Zero)
+					{
+						WrapperBase.free_rbc_parsed_dir_buffer(ref cur_buf);
+					}
+				}
+				if (files != null)
+				{
+					if (!bw.CancellationPending)
+					{
+						if (success)
+						{
+							{
+								foreach (ApiStructureBase.RbcFileInfo f in files)
+								{
+									if (f.rbc_filetype == ApiStructureBase.RbcFileType.Directory
+										&& f.rbc_file_name != "." && f.rbc_file_name != "..")
+										folders.Add(f);
+								}
+							}
+						}
+					}
+				}
+				if (!bw.CancellationPending && success != false)
+				{
+					e.Result = new EnumFoldersFinishedEventArgs(path, folders);
+				}
+				else
+				{
+					if (!success)
+					{
+						this.errorBuffer = new ErrorBuffer(error_buffer);
+						e.Result = new EnumFoldersFinishedEventArgs(path, new RemoteCommunicationException(ErrorBuffer.ErrorCode, ErrorBuffer.ErrorMessage));
+					}
+					else
+					{
+						WrapperBase.free_rbc_error_buffer(ref error_buffer);
+					}
+				}
+				waitMutex.ReleaseMutex();
+			}
+		}
+		e.Cancel = bw.CancellationPending;
+		enumFolderWorker = null;
+	}
+
+	private void RunEnumFoldersCompleted(object sender, RunWorkerCompletedEventArgs e)
+	{
+		if (!e.Cancelled)
+		{
+			OnEnumFoldersFinished((EnumFoldersFinishedEventArgs) e.Result);
+		}
+	}
+}
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace GarsaLio.GalvoNix
+{
+[AttributeUsage(AttributeTargets.Field)]
+public class SkipUpdateMembersAttribute : Attribute
+{
+}
+}
