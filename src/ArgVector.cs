@@ -67,11 +67,11 @@ namespace GarsaLio.GalvoNix
         {
             get
             {
-                return Marshal.ReadInt32(new IntPtr(wrappedStructurePointer.ToInt32() + 4)) == 0 ? true : false;
+                return Marshal.ReadInt32(new IntPtr(wrappedStructurePointer.ToInt64() + 4)) == 0 ? true : false;
             }
             set
             {
-                Marshal.WriteInt32(new IntPtr(wrappedStructurePointer.ToInt32() + 4), value ? 0 : 1);
+                Marshal.WriteInt32(new IntPtr(wrappedStructurePointer.ToInt64() + 4), value ? 0 : 1);
             }
         }
 

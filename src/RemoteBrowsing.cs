@@ -214,36 +214,7 @@ public class RemoteBrowsing: WrapperBase
 		if (protocol != Protocol.FTP)
 			protocol = Protocol.SFTP;
 
-		site = WrapperBase.new_rbp_site_data_w(this.RemoteHost,
-			(int)protocol, // int
-			this.RemotePort, // ushort
-			this.UserName, // string
-			this.Password, // string
-			this.currentConfig.RemoteHome, // string
-			string.Empty, // string
-			this.currentConfig.FtpListCommand, // string
-			this.currentConfig.FtpListType, //FtpListType
-			this.currentConfig.UsePassive, // bool
-			this.currentConfig.LsFlags, // int32
-			this.currentConfig.RemoteArchiver, // int32
-			string.Empty, // sftp_vendor_id
-			0, // sftp_version_id
-			string.Empty, // host_key
-			string.Empty, //ssh_hostkey_alg1
-			string.Empty, // ssh_hostkey_alg2
-			string.Empty, // ssh_key_exchange_algs
-			this.currentConfig.HasLsT,
-			this.currentConfig.SftpAFlag,
-			this.currentConfig.PreservesModDate,
-			0,  // vms_fileversion
-			this.currentConfig.UseSsl,
-			(int)this.currentConfig.SftpStatus, //sftp_status
-			(int)this.currentConfig.SshStatus, // ssh_key_exchange_status
-			(int)this.globalSettings.FirewallType, 
-			this.globalSettings.ProxyServer, 
-			this.globalSettings.ProxyUser, 
-			this.globalSettings.ProxyPassword, 
-			this.globalSettings.ProxyPort);
+		site = SyncWrapper.NewSiteData(this.RemoteHost, protocol, this.RemotePort, this.UserName, this.Password, this.currentConfig, this.globalSettings);
 		siteData = new HighLevelSiteData(site);
 
 		args = WrapperBase.new_rbc_arg_vector_w(
@@ -392,7 +363,7 @@ public class RemoteBrowsing: WrapperBase
 							// allocate file array
 							files = new ApiStructureBase.RbcFileInfo[dirBuf.rbc_number_of_lines];
 
-							int ip = dirBuf.rbc_line_bufs.ToInt32();
+							long ip = dirBuf.rbc_line_bufs.ToInt64();
 							int fileSize = Marshal.SizeOf(typeof(ApiStructureBase.RbcFileInfo));
 							// get all file names and atributes form the buffer
 							for (int line_ctr = 0; line_ctr < dirBuf.rbc_number_of_lines; line_ctr++)

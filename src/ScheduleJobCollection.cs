@@ -27,7 +27,7 @@ namespace GarsaLio.GalvoNix
                         }
                         else
                         {
-                            if (nextDateTime > nextRunning)
+                            if (nextRunning != DateTime.MinValue && nextDateTime > nextRunning)
                             {
                                 nextDateTime = nextRunning;
                                 retVal = item;
@@ -63,7 +63,7 @@ namespace GarsaLio.GalvoNix
                         }
                         else
                         {
-                            if (previousDateTime < previousRunning)
+                            if (previousRunning != DateTime.MaxValue && previousDateTime < previousRunning)
                             {
                                 previousDateTime = previousRunning;
                                 retVal = item;

@@ -579,7 +579,7 @@ namespace GarsaLio.GalvoNix
             {
                 if (value <= 0)
                 {
-                    new ArgumentException("This property must be larger than 0");
+                    throw new ArgumentException("This property must be larger than 0");
                 }
                 dayCount = value;
             }

@@ -101,11 +101,11 @@ internal class StartedScheduleJob : IDisposable
 	public void Start(string syncConfigKey)
 	{
 		started= true;
+		timer.Change(launchDelay * 1000, Timeout.Infinite);
 		if (launchDelay >= 120)
 		{
 		try
 		{
-			timer.Change(launchDelay * 1000, Timeout.Infinite);
 			IntPtr p_error = new_rbc_error_buffer(0);
 			if (timer_arg_vector == IntPtr.Zero)
 			{

@@ -1856,7 +1856,7 @@ namespace GarsaLio.GalvoNix
 				e.Handled = true;
 				return;
 			}
-			if (LoggingLevel != AALoggingLevel.LoggingOff)
+			if (LoggingLevel != AALoggingLevel.None)
 			{
 				// allow only one thread to do tr logging at a time
 				lock (logLock)
@@ -1885,8 +1885,8 @@ namespace GarsaLio.GalvoNix
 			}
 			
 			int severity = (int) e.LogSeverity;
-			int warning = (int) RbcLogSeverity.LogWarningError;
-			int error =(int) RbcLogSeverity.LogFatalError;
+			int warning = (int) ApiStructureBase.RbcLogSeverity.LogWarningError;
+			int error =(int) ApiStructureBase.RbcLogSeverity.LogFatalError;
 			if (severity == warning)
 			{
 				e.Handled = true;

@@ -1,0 +1,74 @@
+using System;
+using System.Globalization;
+using System.Threading;
+using GarsaLio.GalvoNix;
+using Xunit;
+
+namespace GalvoNix.Tests
+{
+	public class ScheduleTests
+	{
+		private static readonly TimeSpan Midnight = TimeSpan.Zero;
+
+		[Fact]
+		public void OnceRunsOnlyOnItsDay()
+		{
+			ScheduleOnce tomorrow = new ScheduleOnce { RunOn = DateTime.Today.AddDays(1), RunningTimeOfDay = Midnight };
+			ScheduleOnce yesterday = new ScheduleOnce { RunOn = DateTime.Today.AddDays(-1), RunningTimeOfDay = Midnight };
+			Assert.Equal(DateTime.Today.AddDays(1), tomorrow.NextRunning);
+			Assert.Equal(DateTime.MaxValue, tomorrow.PreviousRunning);
+			Assert.Equal(DateTime.MinValue, yesterday.NextRunning);
+			Assert.Equal(DateTime.Today.AddDays(-1), yesterday.PreviousRunning);
+		}
+
+		[Fact]
+		public void DailyCountsDaysFromItsStart()
+		{
+			ScheduleDaily daily = new ScheduleDaily { DayCount = 3, RunningTimeOfDay = Midnight };
+			daily.DateStartEndSettings.StartDate = DateTime.Today.AddDays(-10);
+			Assert.Equal(DateTime.Today.AddDays(-1), daily.PreviousRunning);
+			Assert.Equal(DateTime.Today.AddDays(2), daily.NextRunning);
+			Assert.Throws<ArgumentException>(() => daily.DayCount = 0);
+		}
+
+		[Fact]
+		public void WeeklyRunsOnItsDaysOfTheCulturesWeek()
+		{
+			CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				ScheduleWeekly weekly = new ScheduleWeekly { RunningTimeOfDay = Midnight };
+				weekly.DateStartEndSettings.StartDate = DateTime.Today.AddDays(-30);
+				weekly.RunningDays = new bool[7];
+				weekly.RunningDays[((int)DateTime.Today.DayOfWeek + 6) % 7] = true;
+				Assert.Equal(DateTime.Today, weekly.PreviousRunning);
+				Assert.Equal(DateTime.Today.AddDays(7), weekly.NextRunning);
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = culture;
+			}
+		}
+
+		[Fact]
+		public void MonthlyRunsOnItsDayOfTheMonth()
+		{
+			ScheduleMonthly monthly = new ScheduleMonthly { DayCount = 1, RunningTimeOfDay = Midnight };
+			monthly.DateStartEndSettings.StartDate = DateTime.Today.AddMonths(-3);
+			DateTime first = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
+			Assert.Equal(first, monthly.PreviousRunning);
+			Assert.Equal(first.AddMonths(1), monthly.NextRunning);
+			Assert.Throws<ArgumentException>(() => monthly.DayCount = 0);
+		}
+
+		[Fact]
+		public void CollectionSkipsJobsWithoutARun()
+		{
+			ScheduleJob tomorrow = new ScheduleJob { ScheduleSettings = new ScheduleOnce { RunOn = DateTime.Today.AddDays(1) } };
+			ScheduleJob yesterday = new ScheduleJob { ScheduleSettings = new ScheduleOnce { RunOn = DateTime.Today.AddDays(-1) } };
+			Assert.Same(tomorrow, new ScheduleJobCollection { tomorrow, yesterday }.NextRunningJob);
+			Assert.Same(yesterday, new ScheduleJobCollection { yesterday, tomorrow }.PreviousRunningJob);
+		}
+	}
+}

@@ -1,0 +1,39 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using GarsaLio.GalvoNix;
+using Xunit;
+
+namespace GalvoNix.Tests
+{
+	public class ServiceTests : TestSupport
+	{
+		[Fact]
+		public void ScheduleStartsTheRunnerAtTheNextRun()
+		{
+			LeaveTestContext();
+			GarsaLioGlobal.SetCurrentGarsaLioApp(GarsaLioAppName.GarsaLioService);
+			string directory = Environment.CurrentDirectory;
+			Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+			try
+			{
+				DateTime at = DateTime.Now.AddSeconds(3);
+				SyncConfig config = new SyncConfig { SourcePath = Temp, TargetPath = Path.Combine(Temp, "dst"), UseSchedule = true };
+				config.ScheduleJobs.Add(new ScheduleJob { ScheduleSettings = new ScheduleOnce { RunOn = at.Date, RunningTimeOfDay = at.TimeOfDay } });
+				config.Save();
+				ManualResetEvent finished = new ManualResetEvent(false);
+				config.SynchronizationFinished += delegate { finished.Set(); };
+				config.StartSchedule();
+				Assert.True(finished.WaitOne(60000), "the runner was not started");
+				Assert.True(DateTime.Now >= at.AddMilliseconds(-1000));
+				Assert.False(Directory.Exists(Path.Combine(Temp, "dst")));
+				config.StopSchedule();
+			}
+			finally
+			{
+				Environment.CurrentDirectory = directory;
+			}
+		}
+	}
+}
