@@ -320,7 +320,7 @@ namespace GarsaLio.GalvoNix
         retVal = false;
       }
 
-      if (plainTextBlob.pbData.ToInt32() > 0)
+      if (plainTextBlob.pbData.ToInt64() > 0)
       {
         byte[] plainText = new byte[plainTextBlob.cbData];
         Marshal.Copy(plainTextBlob.pbData, plainText,  0, plainTextBlob.cbData);
