@@ -76,6 +76,7 @@ public class SyncWrapper: WrapperBase
 			ushort port = 0;
 			Protocol protocol = Protocol.None;
 			config.GetRemoteURLParts(ref host, ref remotePath, ref port, ref protocol);
+			remotePath = Uri.UnescapeDataString(remotePath);
 			site = NewSiteData(host, protocol, port, config.RemoteUser, config.RemotePassword, config, GlobalSettings.LoadSettings());
 			siteData = new HighLevelSiteData(site);
 		}
