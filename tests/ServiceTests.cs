@@ -18,12 +18,16 @@ namespace GalvoNix.Tests
 			Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
 			try
 			{
-				DateTime at = DateTime.Now.AddSeconds(3);
 				SyncConfig config = new SyncConfig { SourcePath = Temp, TargetPath = Path.Combine(Temp, "dst"), UseSchedule = true };
-				config.ScheduleJobs.Add(new ScheduleJob { ScheduleSettings = new ScheduleOnce { RunOn = at.Date, RunningTimeOfDay = at.TimeOfDay } });
+				config.ScheduleJobs.Add(new ScheduleJob { ScheduleSettings = new ScheduleOnce { RunOn = DateTime.Today.AddDays(2) } });
 				config.Save();
 				ManualResetEvent finished = new ManualResetEvent(false);
 				config.SynchronizationFinished += delegate { finished.Set(); };
+				config.StartSchedule();
+				config.StopSchedule();
+
+				DateTime at = DateTime.Now.AddSeconds(3);
+				config.ScheduleJobs[0].ScheduleSettings = new ScheduleOnce { RunOn = at.Date, RunningTimeOfDay = at.TimeOfDay };
 				config.StartSchedule();
 				Assert.True(finished.WaitOne(60000), "the runner was not started");
 				Assert.True(DateTime.Now >= at.AddMilliseconds(-1000));
