@@ -47,6 +47,7 @@ namespace GarsaLio.GalvoNix
         public class RbcArgVector
         {
             public OperationCode rbc_opcode;
+            /// <summary>Non-zero while the work may go on; ArgVector.Aborted reads and writes it at offset 4.</summary>
             public int rbc_keep_going;
             public IntPtr rbp_control_site;
             public IntPtr rbc_progress_info;
