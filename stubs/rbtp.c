@@ -603,13 +603,12 @@ static int excluded(job *j, const char *name, const char *rel)
 		return 1;
 	if (!j->av->use_filters)
 		return 0;
-	for (strlist *p = j->av->paths; p; p = p->next) {
-		char *full = join(j->root[0], rel);
-		int hit = !fnmatch(p->s, rel, 0) || !fnmatch(p->s, full, 0);
-		free(full);
-		if (hit) return 1;
-	}
-	return in_list(j->av->names, name, 0) || in_list(j->av->exts, name, 1);
+	char *full = join(j->root[0], rel);
+	int hit = 0;
+	for (strlist *p = j->av->paths; p && !hit; p = p->next)
+		hit = !fnmatch(p->s, rel, 0) || !fnmatch(p->s, full, 0);
+	free(full);
+	return hit || in_list(j->av->names, name, 0) || in_list(j->av->exts, name, 1);
 }
 
 static int by_name(const void *a, const void *b)
@@ -617,7 +616,7 @@ static int by_name(const void *a, const void *b)
 	return strcmp(((const entry *)a)->name, ((const entry *)b)->name);
 }
 
-/* Lists one folder of a side; a local folder that is missing lists empty. */
+/* Lists one folder of a side; a missing local target folder lists empty. */
 static int list_side(job *j, int side, const char *rel, entry **out)
 {
 	char *path = join(j->root[side], rel);
