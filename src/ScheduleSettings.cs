@@ -390,15 +390,9 @@ namespace GarsaLio.GalvoNix
                     DateTime iDate = this.GetDateOfFirstDayOfWeek(DateTime.Today);
                     TimeSpan span = iDate.Subtract(currentDateBase);
                     int spandays = (int)span.TotalDays / 7;
-                    DateTime currentDateBase1 = currentDateBase.AddDays((spandays / this.WeekCount) * 7);
-                    int i = (int)Thread.CurrentThread.CurrentCulture.DateTimeFormat.FirstDayOfWeek
-                        - 2;
-                    if (i < 0)
-                    {
-                        i = 7 + i;
-                    }
-                    for (int j = this.RunningDays.Length - 1; j >= 0 && retVal == DateTime.MinValue;
-                         j--)
+                    DateTime currentDateBase1 = currentDateBase.AddDays((spandays / this.WeekCount) * this.WeekCount * 7);
+                    int i = 6;
+                    while (retVal == DateTime.MinValue && currentDateBase1 >= currentDateBase)
                     {
                         DateTime currentDateBase2 = currentDateBase1.AddDays(i).Add(this.RunningTimeOfDay);
                         if (this.RunningDays[i] && currentDateBase2 < DateTime.Now && currentDateBase2 >= this.DateStartEndSettings.StartDate)
@@ -419,6 +413,7 @@ namespace GarsaLio.GalvoNix
                         if (i < 0)
                         {
                             i = 7 + i;
+                            currentDateBase1 = currentDateBase1.AddDays(-7 * this.WeekCount);
                         }
                     }
 
@@ -464,11 +459,7 @@ namespace GarsaLio.GalvoNix
                         currentDateBase1 = currentDateBase.AddDays(spandays * 7);
                     }
 
-                    int i = (int)Thread.CurrentThread.CurrentCulture.DateTimeFormat.FirstDayOfWeek - 1;
-                    if (i < 0)
-                    {
-                        i = 7 + i;
-                    }
+                    int i = 0;
 
                     while (retVal == DateTime.MinValue)
                     {

@@ -35,20 +35,31 @@ namespace GalvoNix.Tests
 		public void WeeklyRunsOnItsDaysOfTheCulturesWeek()
 		{
 			CultureInfo culture = Thread.CurrentThread.CurrentCulture;
-			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
 			try
 			{
-				ScheduleWeekly weekly = new ScheduleWeekly { RunningTimeOfDay = Midnight };
-				weekly.DateStartEndSettings.StartDate = DateTime.Today.AddDays(-30);
-				weekly.RunningDays = new bool[7];
-				weekly.RunningDays[((int)DateTime.Today.DayOfWeek + 6) % 7] = true;
-				Assert.Equal(DateTime.Today, weekly.PreviousRunning);
-				Assert.Equal(DateTime.Today.AddDays(7), weekly.NextRunning);
+				int t = (int)DateTime.Today.DayOfWeek;
+				TimeSpan lastSecond = new TimeSpan(23, 59, 59);
+				Assert.Equal(DateTime.Today.Add(lastSecond), Weekly(1, 30, lastSecond, t, 6).NextRunning);
+				Assert.Equal(DateTime.Today, Weekly(1, 30, Midnight, t, 5).PreviousRunning);
+				Assert.Equal(DateTime.Today, Weekly(2, 28, Midnight, t).PreviousRunning);
+				Assert.Equal(DateTime.Today.AddDays(-6), Weekly(1, 30, Midnight, (t + 1) % 7).PreviousRunning);
 			}
 			finally
 			{
 				Thread.CurrentThread.CurrentCulture = culture;
 			}
+		}
+
+		private static ScheduleWeekly Weekly(int weekCount, int daysBack, TimeSpan time, params int[] days)
+		{
+			ScheduleWeekly weekly = new ScheduleWeekly { WeekCount = weekCount, RunningTimeOfDay = time, RunningDays = new bool[7] };
+			weekly.DateStartEndSettings.StartDate = DateTime.Today.AddDays(-daysBack);
+			foreach (int day in days)
+			{
+				weekly.RunningDays[day] = true;
+			}
+			return weekly;
 		}
 
 		[Fact]
