@@ -1806,6 +1806,11 @@ namespace GarsaLio.GalvoNix
 				if (synchronizationFinished != null)
 					synchronizationFinished(this, null);
 			}
+			else
+			{
+				StartSync(true);
+				e.SyncStarted = true;
+			}
 		}
 
 		public void StopSchedule()

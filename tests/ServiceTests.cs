@@ -39,5 +39,26 @@ namespace GalvoNix.Tests
 				Environment.CurrentDirectory = directory;
 			}
 		}
+
+		[Fact]
+		public void GuiAppRunsItsScheduleAndStopsItAfterItsTime()
+		{
+			PassLicenceCheck();
+			for (int i = 0; i < 200; i++)
+				MakeFile("src/f" + i + ".bin", new string('x', 1 << 20));
+			SyncConfig config = new SyncConfig { SourcePath = Path.Combine(Temp, "src"), TargetPath = Path.Combine(Temp, "dst"), UseSchedule = true };
+			DateTime at = DateTime.Now.AddSeconds(3);
+			config.ScheduleJobs.Add(new ScheduleJob { ScheduleSettings = new ScheduleOnce { RunOn = at.Date, RunningTimeOfDay = at.TimeOfDay }, StopTaskAfter = TimeSpan.FromMilliseconds(100) });
+			config.Save();
+			SynchronizationFinishedEventArgs result = null;
+			ManualResetEvent finished = new ManualResetEvent(false);
+			config.SynchronizationFinished += delegate(object s, SynchronizationFinishedEventArgs e) { result = e; finished.Set(); };
+			config.StartSchedule();
+			Assert.True(finished.WaitOne(60000), "the schedule started no sync");
+			config.StopSchedule();
+			Assert.True(DateTime.Now >= at.AddMilliseconds(-1000));
+			Assert.True(result.Result.IsAborted);
+			Assert.True(Directory.GetFiles(Path.Combine(Temp, "dst")).Length < 200);
+		}
 	}
 }
