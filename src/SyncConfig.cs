@@ -1761,7 +1761,7 @@ namespace GarsaLio.GalvoNix
 						DateTime nextDT = next.ScheduleSettings.NextRunning;
 						if (nextDT != DateTime.MinValue)
 						{
-							waitTime = (long)nextDT.Subtract(DateTime.Now).TotalSeconds;
+							waitTime = (long)Math.Ceiling(nextDT.Subtract(DateTime.Now).TotalSeconds);
 						}
 						else
 						{

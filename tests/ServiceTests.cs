@@ -30,7 +30,7 @@ namespace GalvoNix.Tests
 				config.ScheduleJobs[0].ScheduleSettings = new ScheduleOnce { RunOn = at.Date, RunningTimeOfDay = at.TimeOfDay };
 				config.StartSchedule();
 				Assert.True(finished.WaitOne(60000), "the runner was not started");
-				Assert.True(DateTime.Now >= at.AddMilliseconds(-1000));
+				Assert.True(DateTime.Now >= at);
 				Assert.False(Directory.Exists(Path.Combine(Temp, "dst")));
 				config.StopSchedule();
 			}
@@ -56,7 +56,7 @@ namespace GalvoNix.Tests
 			config.StartSchedule();
 			Assert.True(finished.WaitOne(60000), "the schedule started no sync");
 			config.StopSchedule();
-			Assert.True(DateTime.Now >= at.AddMilliseconds(-1000));
+			Assert.True(DateTime.Now >= at);
 			Assert.True(result.Result.IsAborted);
 			Assert.True(Directory.GetFiles(Path.Combine(Temp, "dst")).Length < 200);
 		}
