@@ -225,8 +225,15 @@ namespace GarsaLio.GalvoNix
       {
         throw new Exception("Exception encrypting.", exc);
       }
+      finally
+      {
+        //cleanup plain text and entropy buffers
+        Marshal.FreeHGlobal(plainTextBlob.pbData);
+        Marshal.FreeHGlobal(entropyBlob.pbData);
+      }
       byte[] cipherText = new byte[cipherTextBlob.cbData];
       Marshal.Copy(cipherTextBlob.pbData, cipherText, 0, cipherTextBlob.cbData);
+      Marshal.FreeHGlobal(cipherTextBlob.pbData);
 
       return cipherText;
     }
@@ -306,14 +313,11 @@ namespace GarsaLio.GalvoNix
         ref entropyBlob, IntPtr.Zero, ref prmpt, dwFlags, 
                 ref plainTextBlob);
 
-        if (retVal == true)
-        {
-          //cleanup cipher and entropy buffers
-          if (cipherBlob.pbData != IntPtr.Zero)
-            Marshal.FreeHGlobal(cipherBlob.pbData);
-          if (entropyBlob.pbData != IntPtr.Zero)
-            Marshal.FreeHGlobal(entropyBlob.pbData);
-        }
+        //cleanup cipher and entropy buffers
+        if (cipherBlob.pbData != IntPtr.Zero)
+          Marshal.FreeHGlobal(cipherBlob.pbData);
+        if (entropyBlob.pbData != IntPtr.Zero)
+          Marshal.FreeHGlobal(entropyBlob.pbData);
       }
       catch
       {
@@ -324,6 +328,7 @@ namespace GarsaLio.GalvoNix
       {
         byte[] plainText = new byte[plainTextBlob.cbData];
         Marshal.Copy(plainTextBlob.pbData, plainText,  0, plainTextBlob.cbData);
+        Marshal.FreeHGlobal(plainTextBlob.pbData);
         return plainText;
       }
 

@@ -102,9 +102,15 @@ public class GlobalSettings
 			XmlSerializer sr = new XmlSerializer(typeof(GlobalSettings));
 			FileStream fs = new FileStream(GetConfigFileName(),FileMode.Open);
 			TextReader r = new StreamReader(fs, Encoding.Unicode);
-			s = (GlobalSettings)sr.Deserialize(r);
-			r.Close();
-			fs.Close();
+			try
+			{
+				s = (GlobalSettings)sr.Deserialize(r);
+			}
+			finally
+			{
+				r.Close();
+				fs.Close();
+			}
 		}
 		catch(System.IO.FileNotFoundException)
 		{

@@ -209,12 +209,13 @@ public class RemoteBrowsing: WrapperBase
 	private void getArgVector()
 	{
 		bool useFwall = currentConfig != null;
+		SyncConfig config = currentConfig ?? new SyncConfig();
 
 		Protocol protocol = this.Protocol;
 		if (protocol != Protocol.FTP)
 			protocol = Protocol.SFTP;
 
-		site = SyncWrapper.NewSiteData(this.RemoteHost, protocol, this.RemotePort, this.UserName, this.Password, this.currentConfig, this.globalSettings);
+		site = SyncWrapper.NewSiteData(this.RemoteHost, protocol, this.RemotePort, this.UserName, this.Password, config, this.globalSettings);
 		siteData = new HighLevelSiteData(site);
 
 		args = WrapperBase.new_rbc_arg_vector_w(
@@ -222,9 +223,9 @@ public class RemoteBrowsing: WrapperBase
 			2, // rbc_uint32 src,
 			useFwall?119:0, // rbc_uint32 flags,
 			0, // rbc_uint32 spool_threshold,
-			string.IsNullOrEmpty(this.CurrentConfig.SyncConfigName)?"remote browsing":this.CurrentConfig.SyncConfigName, //task_name, // op_id
+			string.IsNullOrEmpty(config.SyncConfigName)?"remote browsing":config.SyncConfigName, //task_name, // op_id
 			this.encodingInfo==null?"None":this.encodingInfo.DisplayName, // char* remote_charset, // using none for first attempt to get the home
-			currentConfig.ConfigFolderPath, // source_base,
+			config.ConfigFolderPath, // source_base,
 			null, // target_base,
 			null, // exclusion_list,
 			null, // process_list
@@ -398,6 +399,7 @@ public class RemoteBrowsing: WrapperBase
 				if (!bw.CancellationPending && success != false)
 				{
 					e.Result = new EnumFoldersFinishedEventArgs(path, folders);
+					WrapperBase.free_rbc_error_buffer(ref error_buffer);
 				}
 				else
 				{
@@ -420,7 +422,14 @@ public class RemoteBrowsing: WrapperBase
 
 	private void RunEnumFoldersCompleted(object sender, RunWorkerCompletedEventArgs e)
 	{
-		if (!e.Cancelled)
+		if (e.Error != null)
+		{
+			// the failed worker neither reset itself nor released its mutex
+			enumFolderWorker = null;
+			waitMutex = null;
+			OnEnumFoldersFinished(new EnumFoldersFinishedEventArgs(null, e.Error));
+		}
+		else if (!e.Cancelled)
 		{
 			OnEnumFoldersFinished((EnumFoldersFinishedEventArgs) e.Result);
 		}

@@ -179,7 +179,8 @@ namespace GarsaLio.GalvoNix
                             else
                             {
 
-                                subtree.Read();
+                                if (!subtree.IsEmptyElement)
+                                    subtree.Read();
                                 if (pi.PropertyType == typeof(string))
                                     pi.SetValue(this, subtree.Value, null);
                                 else if (pi.PropertyType == typeof(DateTime))

@@ -366,7 +366,7 @@ namespace GarsaLio.GalvoNix
         {
             ScheduleWeekly obj = (ScheduleWeekly)base.Clone();
             obj.DateStartEndSettings = this.DateStartEndSettings.Clone();
-            this.RunningDays.CopyTo( obj.RunningDays, 0);
+            obj.RunningDays = (bool[])this.RunningDays.Clone();
 
             return obj;
         }
@@ -461,7 +461,7 @@ namespace GarsaLio.GalvoNix
 
                     int i = 0;
 
-                    while (retVal == DateTime.MinValue)
+                    while (retVal == DateTime.MinValue && Array.IndexOf(this.RunningDays, true) >= 0)
                     {
                         for (int j = 0; j < this.RunningDays.Length && retVal == DateTime.MinValue; j++)
                         {
@@ -658,7 +658,7 @@ namespace GarsaLio.GalvoNix
         {
             var obj = (ScheduleMonthly)base.Clone();
             obj.DateStartEndSettings = this.DateStartEndSettings.Clone();
-            this.RunningMonths.CopyTo(obj.RunningMonths,0);
+            obj.RunningMonths = (bool[])this.RunningMonths.Clone();
 
             return obj;
         }
@@ -730,7 +730,8 @@ namespace GarsaLio.GalvoNix
                     DateTime iDate = DateTime.Today < this.DateStartEndSettings.StartDate ?
                                      this.DateStartEndSettings.StartDate : DateTime.Today;
                     while (retVal == DateTime.MinValue
-                        && (iDate <= this.DateStartEndSettings.EndDate || this.DateStartEndSettings.IsEndless))
+                        && (iDate <= this.DateStartEndSettings.EndDate || this.DateStartEndSettings.IsEndless)
+                        && iDate.Year < DateTime.MaxValue.Year)
                     {
                         DateTime iDate1 = this.RunningDayInMonth(iDate.Year, iDate.Month);
 

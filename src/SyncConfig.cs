@@ -858,6 +858,7 @@ namespace GarsaLio.GalvoNix
 						|| string.IsNullOrEmpty(Target))
 					{
 						syncConfigName = PairKey;
+						return syncConfigName;
 					}
 					Protocol rProto = Protocol.None;
 					string rHost = null;
@@ -1404,7 +1405,7 @@ namespace GarsaLio.GalvoNix
 			return aConfig;
 		}
 
-		public void Save()
+		public bool Save()
 		{
 			bool hasErr = false;
 			UpdateInternalProperties();
@@ -1434,6 +1435,7 @@ namespace GarsaLio.GalvoNix
 				Console.WriteLine("Failed to save the configuration: {0}", ex.ToString());
 				hasErr = true;
 			}
+			return !hasErr;
 		}
 		
 		public static SyncConfig LoadConfig(string configDirPath)
@@ -1634,11 +1636,12 @@ namespace GarsaLio.GalvoNix
 				this.OnSynchronizationFinished(e);
 				return;
 			}
+			bool wasAborting = aborting;
 			CloseSynchronization();
 			HighLevelSiteData siteData = ((SyncWrapper)sender).SiteData;
 			ArgVector argVector = ((SyncWrapper)sender).ArgVector;
 
-			if (aborting || e.Result.IsAborted)
+			if (wasAborting || (e != null && e.Result != null && e.Result.IsAborted))
 			{
 				SyncConfigState = SyncConfigState.Aborted;
 			}
@@ -1803,6 +1806,7 @@ namespace GarsaLio.GalvoNix
 				aRunnerProcess.StartInfo.Arguments = PairKey;
 				aRunnerProcess.Start();
 				aRunnerProcess.WaitForExit(24*60*60*1000); // 24 h
+				aRunnerProcess.Dispose();
 				if (synchronizationFinished != null)
 					synchronizationFinished(this, null);
 			}

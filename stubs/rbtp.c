@@ -529,7 +529,7 @@ unsigned char rbp_load_dir(rbc_arg_vector *av, rbc_error_buffer *eb, rbc_parsed_
 		set_error(eb, 22, 1, dir, "No remote site");
 		return 0;
 	}
-	entry *e;
+	entry *e = NULL;
 	int n = remote_list(av, av->control_site, eb, dir ? dir : "/", &e);
 	if (n < 0) return 0;
 	rbc_parsed_dir_buffer *b = calloc(1, sizeof *b);

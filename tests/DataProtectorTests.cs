@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Text;
 using GarsaLio.GalvoNix;
@@ -22,6 +23,29 @@ namespace GalvoNix.Tests
 			DataProtector user = new DataProtector(Store.UserStore);
 			byte[] data = { 1, 2, 3, 4 };
 			Assert.Equal(data, user.Decrypt(user.Encrypt(data)));
+		}
+
+		[Fact]
+		public void EncryptAndDecryptFreeTheirBuffers()
+		{
+			DataProtector machine = new DataProtector(Store.MachineStore);
+			byte[] data = new byte[1 << 20], phrase = { 1 }, other = { 2 };
+			long before = ResidentMegabytes();
+			for (int i = 0; i < 100; i++)
+			{
+				byte[] cipher = machine.Encrypt(data, phrase);
+				Assert.NotNull(machine.Decrypt(cipher, phrase));
+				Assert.Null(machine.Decrypt(cipher, other));
+			}
+			Assert.InRange(ResidentMegabytes() - before, long.MinValue, 100);
+		}
+
+		private static long ResidentMegabytes()
+		{
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+			using (Process process = Process.GetCurrentProcess())
+				return process.WorkingSet64 >> 20;
 		}
 
 		[Fact]

@@ -110,6 +110,12 @@ namespace GalvoNix.Tests
 				Assert.Equal(new[] { "alpha", "beta", "gamma" }, Names(Enum(browser, "/browse")).ToArray());
 				Assert.IsType<RemoteCommunicationException>(Enum(browser, "/browse/missing").Exception);
 			}
+			using (RemoteBrowsing browser = Browser(FtpServer.Password))
+			{
+				browser.CurrentConfig = null;
+				Assert.NotEqual(0, browser.InitRemoteHome());
+				Assert.Empty(Enum(browser, "/browse/gamma").Folders);
+			}
 			using (RemoteBrowsing browser = Browser("wrong"))
 			{
 				Assert.Equal(0, browser.InitRemoteHome());

@@ -74,6 +74,26 @@ namespace GalvoNix.Tests
 		}
 
 		[Fact]
+		public void ClonesKeepTheirOwnDaysAndMonths()
+		{
+			ScheduleWeekly weekly = new ScheduleWeekly();
+			((ScheduleWeekly)weekly.Clone()).RunningDays[0] = false;
+			ScheduleMonthly monthly = new ScheduleMonthly();
+			((ScheduleMonthly)monthly.Clone()).RunningMonths[0] = false;
+			Assert.True(weekly.RunningDays[0]);
+			Assert.True(monthly.RunningMonths[0]);
+		}
+
+		[Fact]
+		public void SchedulesWithoutARunningDayHaveNoNextRun()
+		{
+			Assert.Equal(DateTime.MinValue, Weekly(1, 0, Midnight).NextRunning);
+			ScheduleMonthly monthly = new ScheduleMonthly { DayCount = 31, RunningMonths = new bool[12] };
+			monthly.RunningMonths[1] = true;
+			Assert.Equal(DateTime.MinValue, monthly.NextRunning);
+		}
+
+		[Fact]
 		public void CollectionSkipsJobsWithoutARun()
 		{
 			ScheduleJob tomorrow = new ScheduleJob { ScheduleSettings = new ScheduleOnce { RunOn = DateTime.Today.AddDays(1) } };
