@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Threading;
 using GarsaLio.GalvoNix;
@@ -30,11 +31,34 @@ namespace GalvoNix.Tests
 
 		/// <summary>
 		/// The wrappers post to the context they were made on; xunit's own context would wait for those
-		/// operations to end, so tests that make wrappers leave it, as a program without one does.
+		/// operations to end, so tests that make wrappers leave it for one that runs each post in turn on
+		/// a thread of its own, as a GUI app's context does.
 		/// </summary>
 		protected static void LeaveTestContext()
 		{
-			SynchronizationContext.SetSynchronizationContext(null);
+			SynchronizationContext.SetSynchronizationContext(new OneThreadContext());
+		}
+
+		private sealed class OneThreadContext : SynchronizationContext
+		{
+			private readonly BlockingCollection<Action> posts = new BlockingCollection<Action>();
+
+			public OneThreadContext()
+			{
+				Thread thread = new Thread(delegate()
+				{
+					SetSynchronizationContext(this);
+					foreach (Action post in posts.GetConsumingEnumerable())
+						post();
+				});
+				thread.IsBackground = true;
+				thread.Start();
+			}
+
+			public override void Post(SendOrPostCallback callback, object state)
+			{
+				posts.Add(delegate { callback(state); });
+			}
 		}
 
 		/// <summary>Tests behind the licence check begin behind it this way.</summary>
