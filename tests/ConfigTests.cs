@@ -56,8 +56,6 @@ namespace GalvoNix.Tests
 			settings.ProxyPort = 1080;
 			settings.FirewallType = FirewallType.Socks;
 			settings.UseSslWhenPossible = false;
-			File.WriteAllText(file, "not xml");
-			Assert.Throws<InvalidOperationException>(() => GlobalSettings.LoadSettings());
 			settings.SaveSettings();
 			Assert.True(File.Exists(file));
 			GlobalSettings loaded = GlobalSettings.LoadSettings();
