@@ -76,9 +76,7 @@ namespace GarsaLio.GalvoNix
         /// <returns>deep copy</returns>
         public virtual ScheduleSettings Clone()
         {
-            ScheduleSettings obj = (ScheduleSettings)this.MemberwiseClone();
-           
-            return obj;
+            return (ScheduleSettings)this.MemberwiseClone();
         }
 
         object ICloneable.Clone()
@@ -386,20 +384,20 @@ namespace GarsaLio.GalvoNix
                 }
                 else
                 {
-                    DateTime currentDateBase = this.GetDateOfFirstDayOfWeek(this.DateStartEndSettings.StartDate);
-                    DateTime iDate = this.GetDateOfFirstDayOfWeek(DateTime.Today);
-                    TimeSpan span = iDate.Subtract(currentDateBase);
-                    int spandays = (int)span.TotalDays / 7;
-                    DateTime currentDateBase1 = currentDateBase.AddDays((spandays / this.WeekCount) * this.WeekCount * 7);
+                    DateTime startWeek = this.GetDateOfFirstDayOfWeek(this.DateStartEndSettings.StartDate);
+                    DateTime thisWeek = this.GetDateOfFirstDayOfWeek(DateTime.Today);
+                    TimeSpan span = thisWeek.Subtract(startWeek);
+                    int spanWeeks = (int)span.TotalDays / 7;
+                    DateTime periodStart = startWeek.AddDays((spanWeeks / this.WeekCount) * this.WeekCount * 7);
                     int i = 6;
-                    while (retVal == DateTime.MinValue && currentDateBase1 >= currentDateBase)
+                    while (retVal == DateTime.MinValue && periodStart >= startWeek)
                     {
-                        DateTime currentDateBase2 = currentDateBase1.AddDays(i).Add(this.RunningTimeOfDay);
-                        if (this.RunningDays[i] && currentDateBase2 < DateTime.Now && currentDateBase2 >= this.DateStartEndSettings.StartDate)
+                        DateTime runTime = periodStart.AddDays(i).Add(this.RunningTimeOfDay);
+                        if (this.RunningDays[i] && runTime < DateTime.Now && runTime >= this.DateStartEndSettings.StartDate)
                         {
-                            if (this.DateStartEndSettings.IsEndless || this.DateStartEndSettings.EndDate>=currentDateBase2)
+                            if (this.DateStartEndSettings.IsEndless || this.DateStartEndSettings.EndDate>=runTime)
                             {
-                                retVal = currentDateBase2;
+                                retVal = runTime;
                             }
                             else
                             {
@@ -413,7 +411,7 @@ namespace GarsaLio.GalvoNix
                         if (i < 0)
                         {
                             i = 7 + i;
-                            currentDateBase1 = currentDateBase1.AddDays(-7 * this.WeekCount);
+                            periodStart = periodStart.AddDays(-7 * this.WeekCount);
                         }
                     }
 
@@ -440,23 +438,23 @@ namespace GarsaLio.GalvoNix
                 }
                 else
                 {
-                    DateTime currentDateBase = this.GetDateOfFirstDayOfWeek(this.DateStartEndSettings.StartDate);
-                    DateTime iDate = this.GetDateOfFirstDayOfWeek(DateTime.Today);
-                    int spandays = 0;
-                    if (iDate >= currentDateBase)
+                    DateTime startWeek = this.GetDateOfFirstDayOfWeek(this.DateStartEndSettings.StartDate);
+                    DateTime thisWeek = this.GetDateOfFirstDayOfWeek(DateTime.Today);
+                    int spanWeeks = 0;
+                    if (thisWeek >= startWeek)
                     {
-                        TimeSpan span = iDate.Subtract(currentDateBase);
-                        spandays = (int)span.TotalDays / 7;
+                        TimeSpan span = thisWeek.Subtract(startWeek);
+                        spanWeeks = (int)span.TotalDays / 7;
                     }
 
-                    DateTime currentDateBase1;
-                    if (spandays % this.WeekCount != 0)
+                    DateTime periodStart;
+                    if (spanWeeks % this.WeekCount != 0)
                     {
-                        currentDateBase1 = currentDateBase.AddDays((spandays / this.WeekCount) * this.WeekCount * 7);
+                        periodStart = startWeek.AddDays((spanWeeks / this.WeekCount) * this.WeekCount * 7);
                     }
                     else
                     {
-                        currentDateBase1 = currentDateBase.AddDays(spandays * 7);
+                        periodStart = startWeek.AddDays(spanWeeks * 7);
                     }
 
                     int i = 0;
@@ -465,15 +463,13 @@ namespace GarsaLio.GalvoNix
                     {
                         for (int j = 0; j < this.RunningDays.Length && retVal == DateTime.MinValue; j++)
                         {
-                            DateTime currentDateBase2;
-                            DateTime iDate1 = currentDateBase1.AddDays(i);
-                            currentDateBase2 = iDate1.Add(this.RunningTimeOfDay);
+                            DateTime runTime = periodStart.AddDays(i).Add(this.RunningTimeOfDay);
 
-                            if (this.RunningDays[i] && currentDateBase2 > DateTime.Now && currentDateBase2 >= this.DateStartEndSettings.StartDate)
+                            if (this.RunningDays[i] && runTime > DateTime.Now && runTime >= this.DateStartEndSettings.StartDate)
                             {
-                                if (this.DateStartEndSettings.IsEndless || this.DateStartEndSettings.EndDate >= currentDateBase2)
+                                if (this.DateStartEndSettings.IsEndless || this.DateStartEndSettings.EndDate >= runTime)
                                 {
-                                    retVal = currentDateBase2;
+                                    retVal = runTime;
                                 }
                                 else
                                 {
@@ -496,10 +492,10 @@ namespace GarsaLio.GalvoNix
 
                         if (retVal == DateTime.MinValue)
                         {
-                            currentDateBase1 = currentDateBase1.AddDays(7 * this.WeekCount);
+                            periodStart = periodStart.AddDays(7 * this.WeekCount);
                         }
 
-                        if (this.DateStartEndSettings.EndDate < currentDateBase1 && !this.DateStartEndSettings.IsEndless)
+                        if (this.DateStartEndSettings.EndDate < periodStart && !this.DateStartEndSettings.IsEndless)
                         {
                             break;
                         }
@@ -517,15 +513,14 @@ namespace GarsaLio.GalvoNix
 
         private DateTime GetDateOfFirstDayOfWeek(DateTime date)
         {
-            int firstdayofweek = (int)Thread.CurrentThread.CurrentCulture.DateTimeFormat.FirstDayOfWeek;
-            int firstdayofweek1 = (int)date.DayOfWeek;
-            int spandays = firstdayofweek - firstdayofweek1;
-            if (spandays > 0)
+            int firstDayOfWeek = (int)Thread.CurrentThread.CurrentCulture.DateTimeFormat.FirstDayOfWeek;
+            int dayOfWeek = (int)date.DayOfWeek;
+            int offsetDays = firstDayOfWeek - dayOfWeek;
+            if (offsetDays > 0)
             {
-                spandays = spandays - 7;
+                offsetDays = offsetDays - 7;
             }
-            DateTime datetret = date.AddDays(spandays);
-            return datetret;
+            return date.AddDays(offsetDays);
         }
 
         
@@ -542,7 +537,7 @@ namespace GarsaLio.GalvoNix
         private int dayCount = 1;
         private DayOfWeek dayOfWeek = DayOfWeek.Monday;
         private WeeklyScheduleDayIndex dayIndex;
-        private bool[] runningMonts = {true, true, true, true, true, true, true, true, true, true, true, true};
+        private bool[] runningMonths = {true, true, true, true, true, true, true, true, true, true, true, true};
 
         private DateStartEndSettings dateStartEndSettings = new DateStartEndSettings();
 
@@ -601,7 +596,7 @@ namespace GarsaLio.GalvoNix
         {
             get
             {
-                return runningMonts;
+                return runningMonths;
             }
             set
             {
@@ -613,7 +608,7 @@ namespace GarsaLio.GalvoNix
                 {
                     throw new IndexOutOfRangeException("The length of passed array must be 12");
                 }
-                runningMonts = value;
+                runningMonths = value;
             }
         }
 
@@ -681,27 +676,26 @@ namespace GarsaLio.GalvoNix
                 }
                 else
                 {
-                    DateTime iDate = DateTime.Today > this.DateStartEndSettings.EndDate && !this.DateStartEndSettings.IsEndless ?
+                    DateTime scanDate = DateTime.Today > this.DateStartEndSettings.EndDate && !this.DateStartEndSettings.IsEndless ?
                         this.DateStartEndSettings.EndDate : DateTime.Today;
                    
-                    while (retVal == DateTime.MinValue && iDate >= this.DateStartEndSettings.StartDate)
+                    while (retVal == DateTime.MinValue && scanDate >= this.DateStartEndSettings.StartDate)
                     {
 
-                        DateTime iDate1 = this.RunningDayInMonth(iDate.Year, iDate.Month);
-                        if (iDate1 == DateTime.MinValue || iDate1 > iDate)
+                        DateTime runningDay = this.RunningDayInMonth(scanDate.Year, scanDate.Month);
+                        if (runningDay == DateTime.MinValue || runningDay > scanDate)
                         {
-                            iDate = iDate.AddMonths(-1);
-                            iDate = iDate.AddDays(DateTime.DaysInMonth(iDate.Year, iDate.Month) - iDate.Day);
+                            scanDate = scanDate.AddMonths(-1);
+                            scanDate = scanDate.AddDays(DateTime.DaysInMonth(scanDate.Year, scanDate.Month) - scanDate.Day);
                         }
-                        else if (iDate1.Add(this.RunningTimeOfDay) <= DateTime.Now)
+                        else if (runningDay.Add(this.RunningTimeOfDay) <= DateTime.Now)
                         {
-                            retVal = iDate1;
-                            retVal = retVal.Add(this.RunningTimeOfDay);
+                            retVal = runningDay.Add(this.RunningTimeOfDay);
                         }
                         else
                         {
-                            iDate = iDate.AddMonths(-1);
-                            iDate = iDate.AddDays(DateTime.DaysInMonth(iDate.Year, iDate.Month) - iDate.Day);
+                            scanDate = scanDate.AddMonths(-1);
+                            scanDate = scanDate.AddDays(DateTime.DaysInMonth(scanDate.Year, scanDate.Month) - scanDate.Day);
                         }
                     }
                     if (retVal == DateTime.MinValue)
@@ -727,26 +721,25 @@ namespace GarsaLio.GalvoNix
                 }
                 else
                 {
-                    DateTime iDate = DateTime.Today < this.DateStartEndSettings.StartDate ?
+                    DateTime scanDate = DateTime.Today < this.DateStartEndSettings.StartDate ?
                                      this.DateStartEndSettings.StartDate : DateTime.Today;
                     while (retVal == DateTime.MinValue
-                        && (iDate <= this.DateStartEndSettings.EndDate || this.DateStartEndSettings.IsEndless)
-                        && iDate.Year < DateTime.MaxValue.Year)
+                        && (scanDate <= this.DateStartEndSettings.EndDate || this.DateStartEndSettings.IsEndless)
+                        && scanDate.Year < DateTime.MaxValue.Year)
                     {
-                        DateTime iDate1 = this.RunningDayInMonth(iDate.Year, iDate.Month);
+                        DateTime runningDay = this.RunningDayInMonth(scanDate.Year, scanDate.Month);
 
-                        if (iDate1 == DateTime.MinValue || iDate1 < iDate)
+                        if (runningDay == DateTime.MinValue || runningDay < scanDate)
                         {
-                            iDate = iDate.AddDays(DateTime.DaysInMonth(iDate.Year, iDate.Month) - iDate.Day + 1);
+                            scanDate = scanDate.AddDays(DateTime.DaysInMonth(scanDate.Year, scanDate.Month) - scanDate.Day + 1);
                         }
-                        else if (iDate1.Add(this.RunningTimeOfDay) > DateTime.Now)
+                        else if (runningDay.Add(this.RunningTimeOfDay) > DateTime.Now)
                         {
-                            retVal = iDate1;
-                            retVal = retVal.Add(this.RunningTimeOfDay);
+                            retVal = runningDay.Add(this.RunningTimeOfDay);
                         }
                         else
                         {
-                            iDate = iDate.AddDays(DateTime.DaysInMonth(iDate.Year, iDate.Month) - iDate.Day + 1);
+                            scanDate = scanDate.AddDays(DateTime.DaysInMonth(scanDate.Year, scanDate.Month) - scanDate.Day + 1);
                         }
                     }
                     if (retVal == DateTime.MinValue)
@@ -770,20 +763,20 @@ namespace GarsaLio.GalvoNix
             {
                 if (this.IsSpecial)
                 {
-                    DateTime iDate = new DateTime(year, month, 1);
-                    int startDow = (int)iDate.DayOfWeek;
-                    int dowDif = (int)this.DayOfWeek;
-                    if (dowDif > startDow)
+                    DateTime firstOfMonth = new DateTime(year, month, 1);
+                    int startDow = (int)firstOfMonth.DayOfWeek;
+                    int runningDow = (int)this.DayOfWeek;
+                    if (runningDow > startDow)
                     {
-                        retVal = iDate.AddDays(dowDif - startDow);
+                        retVal = firstOfMonth.AddDays(runningDow - startDow);
                     }
-                    else if (dowDif < startDow)
+                    else if (runningDow < startDow)
                     {
-                        retVal = iDate.AddDays(7 - startDow + dowDif);
+                        retVal = firstOfMonth.AddDays(7 - startDow + runningDow);
                     }
                     else
                     {
-                        retVal = iDate;
+                        retVal = firstOfMonth;
                     }
                     if (this.DayIndex == WeeklyScheduleDayIndex.Last)
                     {
