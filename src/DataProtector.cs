@@ -76,7 +76,7 @@ namespace GarsaLio.GalvoNix
       {
         return null;
       }
-      Encoding enc = ASCIIEncoding.Unicode;
+      Encoding enc = Encoding.Unicode;
       byte[] clearData = enc.GetBytes(dataToEncrypt);
       byte[] entropyData = new byte[] { };  //default to existing entropy 
       if (!string.IsNullOrEmpty(encodingPhrase))
@@ -84,14 +84,12 @@ namespace GarsaLio.GalvoNix
         entropyData = enc.GetBytes(encodingPhrase);
       }
 
-      DataProtector pp = new DataProtector(Store.MachineStore);
+      DataProtector protector = new DataProtector(Store.MachineStore);
 
-      byte[] encryptedData = pp.Encrypt(clearData, entropyData);		// encrypt
+      byte[] encryptedData = protector.Encrypt(clearData, entropyData);		// encrypt
 
 
-      string tempResult = Convert.ToBase64String(encryptedData);
-
-      return tempResult;
+      return Convert.ToBase64String(encryptedData);
 
     }
 
@@ -106,7 +104,7 @@ namespace GarsaLio.GalvoNix
     /// <returns>Null if decrypt fails or string successfully decrypted.</returns>
     public static string Decrypt( string dataToDecrypt, string encoderPhrase )
     {
-      Encoding enc = ASCIIEncoding.Unicode;
+      Encoding enc = Encoding.Unicode;
 
       byte[] decryptData = System.Convert.FromBase64String(dataToDecrypt);
       byte[] entropyData = new byte[] { };
@@ -115,9 +113,9 @@ namespace GarsaLio.GalvoNix
         entropyData = enc.GetBytes(encoderPhrase);
       }
 
-      DataProtector pp = new DataProtector(Store.MachineStore);
+      DataProtector protector = new DataProtector(Store.MachineStore);
 
-      byte[] originalData = pp.Decrypt(decryptData, entropyData);		// decrypt
+      byte[] originalData = protector.Decrypt(decryptData, entropyData);		// decrypt
 
       if (originalData == null)
       {
@@ -126,9 +124,7 @@ namespace GarsaLio.GalvoNix
 
       if (originalData.Length > 0)
       {
-        string tempResult = enc.GetString(originalData);
-
-        return tempResult;
+        return enc.GetString(originalData);
       }
 
       return null;
