@@ -51,7 +51,7 @@ namespace GarsaLio.GalvoNix
 		/// </summary>
 		private static InfoFuncDelegate errorMessageCallback = null;
 		private static InfoFuncDelegate infoMessageCallback = null;
-		private static InfoFuncDelegate warningMessageDelegate = null;
+		private static InfoFuncDelegate warningMessageCallback = null;
 		private static RbTranslateFunctionDelegate translateFunctionCallback = null;
 		private static RBTPClientDelegate clientCallback = null;
 		/// <summary>
@@ -481,7 +481,6 @@ namespace GarsaLio.GalvoNix
 					}
 					// Add null termination
 					bytes[i] = (byte)'\0';
-					i++;
 					byte[] destBytes = Encoding.Convert(
 						remoteCodePage,
 						Encoding.Unicode,
@@ -501,7 +500,6 @@ namespace GarsaLio.GalvoNix
 					}
 					// Add null termination
 					bytes[i] = (byte)'\0';
-					i++;
 					byte[] destBytes = Encoding.Convert(
 						Encoding.Unicode,
 						remoteCodePage,
@@ -578,11 +576,11 @@ namespace GarsaLio.GalvoNix
 					new InfoFuncDelegate(WrapperBase.RbtpErrorMessageCallback);
 				WrapperBase.rbc_set_error_func(errorMessageCallback);
 			}
-			if (warningMessageDelegate == null)
+			if (warningMessageCallback == null)
 			{
-				warningMessageDelegate =
+				warningMessageCallback =
 					new InfoFuncDelegate(WrapperBase.RbtpWarningMessageCallback);
-				WrapperBase.rbc_set_warning_func(warningMessageDelegate);
+				WrapperBase.rbc_set_warning_func(warningMessageCallback);
 				WrapperBase.rbc_set_log_attributes(IntPtr.Zero,
 					RbcLogModule.RBODIFFLOGMODULE_ALL,
 					RbcLogSeverity.RBODIFFLOGLEVEL_DEBUG);
@@ -617,9 +615,8 @@ namespace GarsaLio.GalvoNix
 		{
 			if (unicodeString != null)
 			{
-				byte[] unicode = Encoding.UTF8.GetBytes(unicodeString);
-				string format = Encoding.Unicode.GetString(unicode);
-				return format;
+				byte[] utf8 = Encoding.UTF8.GetBytes(unicodeString);
+				return Encoding.Unicode.GetString(utf8);
 			}
 			else
 			{
@@ -637,8 +634,7 @@ namespace GarsaLio.GalvoNix
 			if (ansiString != null)
 			{
 				byte[] unicode = Encoding.Unicode.GetBytes (ansiString);
-				string format = Encoding.UTF8.GetString (unicode);
-				return format;
+				return Encoding.UTF8.GetString (unicode);
 			}
 			else
 			{
