@@ -583,7 +583,7 @@ namespace GarsaLio.GalvoNix
 			HasLsT = -1;
 			LsFlags = null;
 			FtpListCommand = -1;
-			FtpListType = (int) 3;
+			FtpListType = 3;
 			UseSsl = GlobalSettings.LoadSettings().UseSslWhenPossible ? 1:0;
 			UsePassive = -1;
 			RemoteArchiver = null;
@@ -1310,13 +1310,11 @@ namespace GarsaLio.GalvoNix
 		/// <param name="pproto">The protocol (SSH, SSFTP, SFTP or FTP)</param>
 		public bool GetRemoteURLParts(ref string rrhost, ref string rrpath, ref ushort rrport, ref Protocol pproto)
 		{
-			OperationCode oc = OperationCode.SyncLTL;
 			Protocol proto = Protocol.None;
 			string host = null;
 			string path = null;
 			ushort port = 0;
-			oc = Opcode;
-			switch (oc)
+			switch (Opcode)
 			{
 				case OperationCode.SyncLTL:
 					break;
@@ -1519,8 +1517,8 @@ namespace GarsaLio.GalvoNix
 					| BindingFlags.FlattenHierarchy);
 			foreach (FieldInfo info in infos)
 			{
-				object[] Attributes = info.GetCustomAttributes(typeof(SkipUpdateMembersAttribute), true);
-				if (Attributes.Length == 0)
+				object[] attributes = info.GetCustomAttributes(typeof(SkipUpdateMembersAttribute), true);
+				if (attributes.Length == 0)
 				{
 					object member = info.GetValue(clone);
 					info.SetValue(this,member);
@@ -1595,7 +1593,7 @@ namespace GarsaLio.GalvoNix
 			site.SiteData.CleanUpStructure();
 			site.SiteData.CommonSiteData.CleanUpStructure();
 			remoteHome = site.SiteData.CommonSiteData.HomeFolder;
-			remoteProtocol = (Protocol)site.SiteData.CommonSiteData.RemoteProtocol;
+			remoteProtocol = site.SiteData.CommonSiteData.RemoteProtocol;
 
 			// FTP
 			hasLsT = site.SiteData.HasLST;
@@ -1893,15 +1891,12 @@ namespace GarsaLio.GalvoNix
 				return;
 			}
 			
-			int severity = (int) e.LogSeverity;
-			int warning = (int) ApiStructureBase.RbcLogSeverity.LogWarningError;
-			int error =(int) ApiStructureBase.RbcLogSeverity.LogFatalError;
-			if (severity == warning)
+			if (e.LogSeverity == ApiStructureBase.RbcLogSeverity.LogWarningError)
 			{
 				e.Handled = true;
 				return;
 			}
-			if (severity == error
+			if (e.LogSeverity == ApiStructureBase.RbcLogSeverity.LogFatalError
 				&& e.LogModule != ApiStructureBase.RbcLogModule.Sync)
 			{
 				e.Handled = true;
