@@ -193,7 +193,7 @@ public class RemoteBrowsing: WrapperBase
 		IntPtr home = IntPtr.Zero;
 		if (ArgVector == null)
 		{
-			getArgVector();
+			CreateArgVector();
 		}
 		IntPtr error_buffer = WrapperBase.new_rbc_error_buffer(0);
 		if (error_buffer == IntPtr.Zero)
@@ -206,7 +206,7 @@ public class RemoteBrowsing: WrapperBase
 		return retval;
 	}
 
-	private void getArgVector()
+	private void CreateArgVector()
 	{
 		bool useFwall = currentConfig != null;
 		SyncConfig config = currentConfig ?? new SyncConfig();
@@ -219,32 +219,32 @@ public class RemoteBrowsing: WrapperBase
 		siteData = new HighLevelSiteData(site);
 
 		args = WrapperBase.new_rbc_arg_vector_w(
-			OperationCode.ListDirectory, //operation_code,
-			2, // rbc_uint32 src,
-			useFwall?119:0, // rbc_uint32 flags,
-			0, // rbc_uint32 spool_threshold,
-			string.IsNullOrEmpty(config.SyncConfigName)?"remote browsing":config.SyncConfigName, //task_name, // op_id
-			this.encodingInfo==null?"None":this.encodingInfo.DisplayName, // char* remote_charset, // using none for first attempt to get the home
-			config.ConfigFolderPath, // source_base,
-			null, // target_base,
-			null, // exclusion_list,
-			null, // process_list
-			null, // ignorelist1
-			null, // ignorelist2
+			OperationCode.ListDirectory, // op
+			2, // log_level
+			useFwall?119:0, // log_modules
+			0, // need_init
+			string.IsNullOrEmpty(config.SyncConfigName)?"remote browsing":config.SyncConfigName, // sync_name
+			this.encodingInfo==null?"None":this.encodingInfo.DisplayName, // encoding_name, using none for first attempt to get the home
+			config.ConfigFolderPath, // config_folder_path
+			null, // wsrc_path
+			null, // wtarget_path
+			null, // src_path
+			null, // target_path
+			null, // sync_id
 			IntPtr.Zero, 
 			site, 
 			IntPtr.Zero, 
-			this.encodingInfo==null?0:this.encodingInfo.CodePage, // codepage, 
+			this.encodingInfo==null?0:this.encodingInfo.CodePage, // remote_encoding
 			RbpSyncChecksumPolicy.CKSUM_Never, // checksum_policy
 			0, 
 			0, 
-			0, // db_age_limit
+			0, // root_only_sync
 			0,  
 			0, 
 			0, 
 			SyncMode.Automatic, // sync_mode
-			0, // job_token
-			0, // not_accessed_age
+			0, // p1_run_result
+			0, // p2_run_result
 			SyncFlags.None);
 		argVector = new ArgVector(args);
 	}
@@ -346,7 +346,7 @@ public class RemoteBrowsing: WrapperBase
 
 				if (ArgVector == null)
 				{
-					getArgVector();
+					CreateArgVector();
 				}
 				IntPtr error_buffer = WrapperBase.new_rbc_error_buffer(0);
 				if (error_buffer == IntPtr.Zero)

@@ -42,16 +42,16 @@ public class SyncWrapper: WrapperBase
 			config.UsePassive,
 			config.LsFlags,
 			config.RemoteArchiver,
-			string.Empty, // sftp_vendor_id
-			0, // sftp_version_id
-			string.Empty, // host_key
-			string.Empty, //ssh_hostkey_alg1
-			string.Empty, // ssh_hostkey_alg2
-			string.Empty, // ssh_key_exchange_algs
+			string.Empty, // remote_unarchiver_path
+			0, // remote_archiver_type
+			string.Empty, // remote_archive_flags
+			string.Empty, // remote_unarchive_flags
+			string.Empty, // remote_compress_path
+			string.Empty, // remote_uncompress_path
 			config.HasLsT,
 			config.SftpAFlag,
 			config.PreservesModDate,
-			0,  // vms_fileversion
+			0,  // ssh_mode
 			config.UseSsl,
 			(int)config.SftpStatus,
 			(int)config.SshStatus,
