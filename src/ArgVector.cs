@@ -67,7 +67,7 @@ namespace GarsaLio.GalvoNix
         {
             get
             {
-                return Marshal.ReadInt32(new IntPtr(wrappedStructurePointer.ToInt64() + 4)) == 0 ? true : false;
+                return Marshal.ReadInt32(new IntPtr(wrappedStructurePointer.ToInt64() + 4)) == 0;
             }
             set
             {

@@ -172,9 +172,9 @@ namespace GarsaLio.GalvoNix
 
                             if (pi.PropertyType == typeof(ScheduleSettings))
                             {
-                                XmlReader subtree1 = subtree.ReadSubtree();
+                                XmlReader settingsSubtree = subtree.ReadSubtree();
                                 XmlSerializer ser = new XmlSerializer(propertyType);
-                                this.ScheduleSettings = (ScheduleSettings)ser.Deserialize(subtree1);
+                                this.ScheduleSettings = (ScheduleSettings)ser.Deserialize(settingsSubtree);
                             }
                             else
                             {
