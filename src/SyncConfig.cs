@@ -1,4 +1,3 @@
-// SyncConfig.cs
 using System;
 using System.Xml;
 using System.Xml.Serialization;
